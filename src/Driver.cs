@@ -821,8 +821,8 @@ namespace GThorusLines {
 			}
 			// Check diagonal PS-Top to PS-Bottom...
 			queueCounter = 0;
-			for(int y=0;y<8;y++) {
-				for(int x=0;x<8;x++) {
+			for(int x=0;x<8;x++) {
+				for(int y=0;y<8;y++) {
 					if (x+y<8) {
 						if (board[x+y,y]==ElementColor.EMPTY)
 							queueCounter = 0;
@@ -929,7 +929,7 @@ namespace GThorusLines {
 			}
 			// Check diagonals PS-Middle-Left to PS-Middle-Right...
 			queueCounter = 0;
-			for(int x=0;x<7;x++) {
+			for(int x=1;x<7;x++) {
 				for(int y=0;y<8;y++) {
 					if (x+y<8) {
 						if (board[x+y,8-y]==ElementColor.EMPTY)

@@ -350,5 +350,41 @@ public class DriverTest {
 		SetBoard(cells);
 		Assert.IsFalse((bool)findPath.Invoke(driver, args));
 	}
+
+	[Test]
+	public void CheckBoardRemovesLinesOnEveryDiagonalOnce() {
+		StartGame();
+		Get<UserSettings>("globalSettings").preferences.showAnimation = false;
+		int[][,] lines = {
+			new int[,] { {0,0}, {1,1}, {2,2}, {3,3}, {4,4} },	// down-right, the long one
+			new int[,] { {2,0}, {3,1}, {4,2}, {5,3}, {6,4} },	// down-right, above it
+			new int[,] { {0,2}, {1,3}, {2,4}, {3,5}, {4,6} },	// down-right, below it
+			new int[,] { {1,7}, {2,6}, {3,5}, {4,4}, {5,3} },	// up-right, the long one
+			new int[,] { {0,4}, {1,3}, {2,2}, {3,1}, {4,0} },	// up-right, above it
+			new int[,] { {3,8}, {4,7}, {5,6}, {6,5}, {7,4} },	// up-right, below it
+			new int[,] { {0,0}, {1,0}, {2,0}, {3,0}, {4,0} },	// a row, with four more under it
+		};
+		for (int n = 0; n < lines.Length; n++) {
+			int[,] line = lines[n];
+			string which = "line " + n;
+			int[,] cells = new int[9, 9];
+			for (int i = 0; i < 5; i++)
+				cells[line[i, 0], line[i, 1]] = GREEN;
+			if (line[1, 1] == 0)
+				for (int x = 1; x < 5; x++)
+					cells[x, 1] = GREEN;
+			SetBoard(cells);
+			int balls = BallCount();
+			Set("score", 0);
+			Set("removedCount", 0);
+			MethodInfo checkBoard = DriverType.GetMethod("CheckBoard");
+			Assert.IsTrue((bool)checkBoard.Invoke(driver, null), which);
+			Assert.AreEqual(5, Get<int>("removedCount"), which);
+			Assert.AreEqual(5, Get<int>("score"), which);
+			Assert.AreEqual(balls - 5, BallCount(), which);
+			for (int i = 0; i < 5; i++)
+				Assert.AreEqual(0, Cell(line[i, 0], line[i, 1]), which);
+		}
+	}
 }
 }
