@@ -355,6 +355,7 @@ public class DriverTest {
 	public void CheckBoardRemovesLinesOnEveryDiagonalOnce() {
 		StartGame();
 		Get<UserSettings>("globalSettings").preferences.showAnimation = false;
+		MethodInfo checkBoard = DriverType.GetMethod("CheckBoard");
 		int[][,] lines = {
 			new int[,] { {0,0}, {1,1}, {2,2}, {3,3}, {4,4} },	// down-right, the long one
 			new int[,] { {2,0}, {3,1}, {4,2}, {5,3}, {6,4} },	// down-right, above it
@@ -377,7 +378,6 @@ public class DriverTest {
 			int balls = BallCount();
 			Set("score", 0);
 			Set("removedCount", 0);
-			MethodInfo checkBoard = DriverType.GetMethod("CheckBoard");
 			Assert.IsTrue((bool)checkBoard.Invoke(driver, null), which);
 			Assert.AreEqual(5, Get<int>("removedCount"), which);
 			Assert.AreEqual(5, Get<int>("score"), which);
