@@ -83,9 +83,9 @@ namespace GThorusLines {
 				directionCount = 0;
 				nextDirection = MoveDirection.None;
 			}
-			public static MoveDirection GetNextDirection(MoveDirection curerntDirection) {
+			public static MoveDirection GetNextDirection(MoveDirection currentDirection) {
 				MoveDirection retval = MoveDirection.None;
-				switch(curerntDirection) {
+				switch(currentDirection) {
 					case MoveDirection.Down:
 						retval = MoveDirection.Left;
 						break;
@@ -109,7 +109,7 @@ namespace GThorusLines {
 		bool starIsAnimating;
 		int lastClickedX;
 		int lastClickedY;
-		int stupidThing;
+		int animationFrames;
 		Sprite sprRed;
 		Sprite sprGreen;
 		Sprite sprBlue;
@@ -270,7 +270,7 @@ namespace GThorusLines {
 						if (!starIsAnimating) // We want to check a few things now.
 							GLib.Timeout.Add(30,new GLib.TimeoutHandler(AnimateDuringGame));
 						alreadyAnimating = true;
-						stupidThing = 0;
+						animationFrames = 0;
 					}
 				}else {
 					if (lastClickedX>-1) {
@@ -318,10 +318,10 @@ namespace GThorusLines {
  		}
  		bool AnimateDuringGame() {
  			// See if we need to do the other animations...
- 			if (stupidThing<5) {
+ 			if (animationFrames<5) {
  				padMain.Update(false);
  			}else {
- 				stupidThing++;
+ 				animationFrames++;
  				padMain.Update(true);
  			}
 			if (alreadyAnimating) {
@@ -491,40 +491,40 @@ namespace GThorusLines {
 			}
 			// Do we really want these high scores showing up, lol.
 			if (includeHighScores) {
-				Pango.Layout play = new Pango.Layout(drawingarea1.PangoContext);
-				play.Wrap = Pango.WrapMode.Word;
-				play.SetMarkup("<span font_desc=\"20\" foreground=\"#F0F0F0\" underline=\"none\">Top 10 Players</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),80,5,play);
-				play.SetMarkup("<span font_desc=\"20\" foreground=\"black\" underline=\"none\">Top 10 Players</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),80+1,5+1,play);
-				play.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\" underline=\"single\">Score</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10,40,play);
-				play.SetMarkup("<span font_desc=\"14\" foreground=\"black\" underline=\"single\">Score</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10+1,40+1,play);
-				play.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\" underline=\"single\">Removed</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100,40,play);
-				play.SetMarkup("<span font_desc=\"14\" foreground=\"black\" underline=\"single\">Removed</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100+1,40+1,play);
-				play.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\" underline=\"single\">Name</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200,40,play);
-				play.SetMarkup("<span font_desc=\"14\" foreground=\"black\" underline=\"single\">Name</span>");
-				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200+1,40+1,play);
-				int byWidth = 25;
+				Pango.Layout layout = new Pango.Layout(drawingarea1.PangoContext);
+				layout.Wrap = Pango.WrapMode.Word;
+				layout.SetMarkup("<span font_desc=\"20\" foreground=\"#F0F0F0\" underline=\"none\">Top 10 Players</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),80,5,layout);
+				layout.SetMarkup("<span font_desc=\"20\" foreground=\"black\" underline=\"none\">Top 10 Players</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),80+1,5+1,layout);
+				layout.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\" underline=\"single\">Score</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10,40,layout);
+				layout.SetMarkup("<span font_desc=\"14\" foreground=\"black\" underline=\"single\">Score</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10+1,40+1,layout);
+				layout.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\" underline=\"single\">Removed</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100,40,layout);
+				layout.SetMarkup("<span font_desc=\"14\" foreground=\"black\" underline=\"single\">Removed</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100+1,40+1,layout);
+				layout.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\" underline=\"single\">Name</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200,40,layout);
+				layout.SetMarkup("<span font_desc=\"14\" foreground=\"black\" underline=\"single\">Name</span>");
+				drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200+1,40+1,layout);
+				int rowHeight = 25;
 				int startY = 65;
 				for (int x=0;x<highScore.Count();x++) {
 					ScoreEntry scoreTemp = highScore.GetAt(x);
-					play.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\">"+scoreTemp.score.ToString()+"</span>");
-					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10,startY+(byWidth*x),play);
-					play.SetMarkup("<span font_desc=\"14\" foreground=\"black\">"+scoreTemp.score.ToString()+"</span>");
-					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10+1,startY+(byWidth*x)+1,play);
-					play.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\">"+scoreTemp.removed.ToString()+"</span>");
-					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100,startY+(byWidth*x),play);
-					play.SetMarkup("<span font_desc=\"14\" foreground=\"black\">"+scoreTemp.removed.ToString()+"</span>");
-					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100+1,startY+(byWidth*x)+1,play);
-					play.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\">"+scoreTemp.name+"</span>");
-					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200,startY+(byWidth*x),play);
-					play.SetMarkup("<span font_desc=\"14\" foreground=\"black\">"+scoreTemp.name+"</span>");
-					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200+1,startY+(byWidth*x)+1,play);
+					layout.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\">"+scoreTemp.score.ToString()+"</span>");
+					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10,startY+(rowHeight*x),layout);
+					layout.SetMarkup("<span font_desc=\"14\" foreground=\"black\">"+scoreTemp.score.ToString()+"</span>");
+					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),10+1,startY+(rowHeight*x)+1,layout);
+					layout.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\">"+scoreTemp.removed.ToString()+"</span>");
+					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100,startY+(rowHeight*x),layout);
+					layout.SetMarkup("<span font_desc=\"14\" foreground=\"black\">"+scoreTemp.removed.ToString()+"</span>");
+					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),100+1,startY+(rowHeight*x)+1,layout);
+					layout.SetMarkup("<span font_desc=\"14\" foreground=\"#F0F0F0\">"+scoreTemp.name+"</span>");
+					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200,startY+(rowHeight*x),layout);
+					layout.SetMarkup("<span font_desc=\"14\" foreground=\"black\">"+scoreTemp.name+"</span>");
+					drawingPix.DrawLayout(drawingarea1.Style.TextGC(StateType.Normal),200+1,startY+(rowHeight*x)+1,layout);
 				}
 			}
 			backgroundImage = Gdk.Pixbuf.FromDrawable(drawingPix,Gdk.Colormap.System,0,0,0,0,backgroundImage.Width,backgroundImage.Height);
@@ -586,10 +586,10 @@ namespace GThorusLines {
 				amountOfNext = emptyTiles.Count;
 			}
 			for(int x=0;x<amountOfNext;x++) {
-				int amt = mainRandomGenerator.Next(0,emptyTiles.Count);
-				PathEntry pathTemp = emptyTiles[amt] as PathEntry;
+				int tileIndex = mainRandomGenerator.Next(0,emptyTiles.Count);
+				PathEntry pathTemp = emptyTiles[tileIndex] as PathEntry;
 				board[pathTemp.x,pathTemp.y] = next[x];
-				emptyTiles.RemoveAt(amt);
+				emptyTiles.RemoveAt(tileIndex);
 			}
 		}
 		private Sprite GetSpriteFromColor(ElementColor colorID) {
