@@ -736,7 +736,6 @@ namespace GThorusLines {
 		// CheckBoard and see if a group could be found.
 		public bool CheckBoard() {
 			PathEntry pathStart = new PathEntry();
-			PathEntry pathCurrent = new PathEntry();
 			// Make our removal queue...
 			ArrayList removalQueue = new ArrayList();
 			int queueCounter = 0;
