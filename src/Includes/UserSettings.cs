@@ -83,9 +83,9 @@ public class UserSettings {
 			TreeIter iter;
 
 			cbxBackground.GetActiveIter(out iter);
-			preferences.backgroundTile =  "Backgrounds/" + cbxBackground.Model.GetValue(iter,0) + ".png";				
+			preferences.backgroundTile =  BACKGROUND_FOLDER + "/" + cbxBackground.Model.GetValue(iter,0) + ".png";				
 			cbxThorusKind.GetActiveIter(out iter);
-			preferences.thorusType =  "Thoruses/" + cbxThorusKind.Model.GetValue(iter,0) + "/";
+			preferences.thorusType =  THORUSES_FOLDER + "/" + cbxThorusKind.Model.GetValue(iter,0) + "/";
 	
 			SaveProperties();
 
@@ -103,7 +103,7 @@ public class UserSettings {
 		
 		cbxBackground.GetActiveIter(out iter);
 		
-		imgBackgroundTile.Pixbuf = new Pixbuf("Backgrounds/" + cbxBackground.Model.GetValue(iter,0) + ".png");	
+		imgBackgroundTile.Pixbuf = new Pixbuf(BACKGROUND_FOLDER + "/" + cbxBackground.Model.GetValue(iter,0) + ".png");	
 	}
 
 	protected void on_cbxThorusKind_changed(object o, EventArgs args){
@@ -111,7 +111,7 @@ public class UserSettings {
 		TreeIter iter;
 		
 		cbxThorusKind.GetActiveIter(out iter);
-		string baseDir = "Thoruses/" + cbxThorusKind.Model.GetValue(iter,0);
+		string baseDir = THORUSES_FOLDER + "/" + cbxThorusKind.Model.GetValue(iter,0);
 		if (!File.Exists(baseDir + "/preview.png"))
 			baseDir = baseDir + "/anim-blue/0001.png";
 		else
